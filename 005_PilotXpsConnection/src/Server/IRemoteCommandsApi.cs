@@ -1,0 +1,8 @@
+namespace Pilot.Xps.Connection.Server
+{
+    internal interface IRemoteCommandsApi
+    {
+        void RegisterCommand(string commandName, CommandRequestedDelegate callback);
+        void RegisterCommandHandler<T>(T handler);
+    }
+}
