@@ -147,11 +147,11 @@ namespace Welletec.Pilot.Bim.SDK.RengaProtocolHandlerSample
             // пример строки запроса: 
             // rengauri://renga-application/<guid>?param1=value1&param2=value2
 
-            string[] items = Regex.Split(url, "/");
-            // Index 2 is the third piece after splitting on every "/". Fewer pieces give an empty
-            // string, which the caller ignores.
-            return items.Length >= 3
-                ? items[2]
+            string[] items = Regex.Split(url, "[/?]");
+            // Index 3 is the fourth piece after splitting on every "/" and "?": the id between the
+            // host and the query. Fewer pieces give an empty string, which the caller ignores.
+            return items.Length >= 4
+                ? items[3]
                 : string.Empty;
         }
 

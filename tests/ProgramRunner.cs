@@ -1,0 +1,38 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Tests
+{
+    /// <summary>
+    /// Runs a built program as its users do, under mono, with its own HOME so that the per-user
+    /// registry and certificate store are the test's own.
+    /// </summary>
+    internal static class ProgramRunner
+    {
+        public static string NewHome()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "pilot-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes"));
+            return home;
+        }
+
+        public static string Run(string home, string exeName, params string[] args)
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeName);
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            info.EnvironmentVariables["HOME"] = home;
+            using (var process = Process.Start(info))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output.Replace("\r", "");
+            }
+        }
+    }
+}
