@@ -10,6 +10,15 @@ namespace Tests
     /// </summary>
     internal static class ProgramRunner
     {
+        /// <summary>The checkout's root folder, the one that holds Pilot.sln.</summary>
+        public static string RepoRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Pilot.sln")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
         public static string NewHome()
         {
             var home = Path.Combine(Path.GetTempPath(), "pilot-tests-" + Guid.NewGuid().ToString("N"));
