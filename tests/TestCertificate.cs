@@ -1,0 +1,9 @@
+namespace Tests
+{
+    /// <summary>A public certificate for the tests, "CN=Demo User, T=Chief engineer", DER in base64.</summary>
+    internal static class TestCertificate
+    {
+        public const string Base64 =
+            "MIICBjCCAW+gAwIBAgIUI0+2JSjv/S9IOJmDPxEG9NrDpjUwDQYJKoZIhvcNAQELBQAwFDESMBAGA1UEAwwJRGVtbyBVc2VyMCAXDTI2MTIxMzE2MTAwNVoYDzIxMjYxMTE5MTYxMDA1WjAUMRIwEAYDVQQDDAlEZW1vIFVzZXIwgZ8wDQYJKoZIhvcNAQEBBQADgY0AMIGJAoGBAMJmh485vhFjyhN0WbKgv2FyvSKhHCuq2MqTTSgHfJfklm2NM2Klik6Y7vuRvvy/tk95/tOtFBSs71EmHLlbt6XyLvcZM8oXP9qpbwpO9lwFPhyEN+wo0NzrCY3gio1tPf0C77ruMKj6H1gxTjPrVJRTrIY2Kl46gIvmtVsT142bAgMBAAGjUzBRMB0GA1UdDgQWBBTyNNlyoYVG15ElOCvEd6qjH56pIzAfBgNVHSMEGDAWgBTyNNlyoYVG15ElOCvEd6qjH56pIzAPBgNVHRMBAf8EBTADAQH/MA0GCSqGSIb3DQEBCwUAA4GBAEaVpLe8gXhkdnKJvWZUQXX/nWxeReQ/zF8h2KBP1Dx6jCzkUrDsvAucH1aQQmN52xor0q6JKaBZl0NMQEq4wbXtjP1MF1XfeobJsqB0gcpTDV5ZCap2oCGWA/e6VlqS5/GsIyrFyEixnMG7KeeQEJwXIPVEeDYUZbWjnNVxBsg3";
+    }
+}
