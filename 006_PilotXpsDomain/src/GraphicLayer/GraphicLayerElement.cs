@@ -56,12 +56,16 @@ namespace Pilot.Xps.Domain.GraphicLayer
         UIElement Element { get; }
     }
 
-    public class RasterGraphicLayerElementContent : IGraphicLayerElementContent
+    /// <summary>
+    /// Content kept as the stream it was stored in; its element is made from that stream once, so
+    /// that measuring, arranging and drawing act on the same element.
+    /// </summary>
+    public abstract class StoredGraphicLayerElementContent : IGraphicLayerElementContent
     {
         private readonly Stream _stream;
         private UIElement _element;
 
-        public RasterGraphicLayerElementContent(Stream stream)
+        protected StoredGraphicLayerElementContent(Stream stream)
         {
             _stream = stream;
         }
@@ -72,27 +76,28 @@ namespace Pilot.Xps.Domain.GraphicLayer
             return _stream;
         }
 
-        public UIElement Element => _element ?? (_element = new Image { Source = BitmapFrame.Create(GetStream(), BitmapCreateOptions.None, BitmapCacheOption.OnLoad) });
+        public UIElement Element => _element ?? (_element = MakeElement());
+
+        protected abstract UIElement MakeElement();
     }
 
-    public class XamlGraphicLayerElementContent : IGraphicLayerElementContent
+    public class RasterGraphicLayerElementContent : StoredGraphicLayerElementContent
     {
-        private readonly Stream _stream;
-        private UIElement _element;
-
-        public XamlGraphicLayerElementContent(Stream stream)
+        public RasterGraphicLayerElementContent(Stream stream) : base(stream)
         {
-            _stream = stream;
         }
 
-        public Stream GetStream()
+        protected override UIElement MakeElement() =>
+            new Image { Source = BitmapFrame.Create(GetStream(), BitmapCreateOptions.None, BitmapCacheOption.OnLoad) };
+    }
+
+    public class XamlGraphicLayerElementContent : StoredGraphicLayerElementContent
+    {
+        public XamlGraphicLayerElementContent(Stream stream) : base(stream)
         {
-            _stream.Position = 0;
-            return _stream;
         }
 
-        /// <summary>Loaded once, so that measuring, arranging and drawing act on the same element.</summary>
-        public UIElement Element => _element ?? (_element = (UIElement)XamlReader.Load(GetStream()));
+        protected override UIElement MakeElement() => (UIElement)XamlReader.Load(GetStream());
     }
 
     public class GraphicElementContentFactory
