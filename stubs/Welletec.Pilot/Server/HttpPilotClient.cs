@@ -236,7 +236,15 @@ namespace Welletec.Pilot.Server.Api
                         return;
                 }
                 StopSession();
-                _listener?.ConnectionLost(new PilotServerOfflineException("Connection to the server is lost", e));
+                try
+                {
+                    _listener?.ConnectionLost(new PilotServerOfflineException("Connection to the server is lost", e));
+                }
+                catch (Exception listenerError)
+                {
+                    // The listener runs on the heartbeat's thread, where an escaping error would end the process.
+                    Console.Error.WriteLine("Reconnecting failed: " + listenerError.Message);
+                }
             }
         }
 
