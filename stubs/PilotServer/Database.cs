@@ -21,7 +21,7 @@ namespace PilotServer
         public Dictionary<string, string> Passwords { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public List<DPerson> People { get; } = new List<DPerson>();
         public List<DOrganisationUnit> Units { get; } = new List<DOrganisationUnit>();
-        public DMetadata Metadata { get; } = new DMetadata { Version = 1 };
+        public DMetadata Metadata { get; } = new DMetadata();
 
         /// <summary>
         /// Reads folder/database.xml: the database element (name, id) holding user (login, password),

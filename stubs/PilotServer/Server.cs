@@ -123,7 +123,6 @@ namespace PilotServer
         public DDatabaseInfo OpenDatabase() => new DDatabaseInfo
         {
             DatabaseId = Db.Id,
-            DatabaseName = Db.Name,
             Person = Db.People.FirstOrDefault(p => string.Equals(p.Login, UserName, StringComparison.OrdinalIgnoreCase)),
         };
 

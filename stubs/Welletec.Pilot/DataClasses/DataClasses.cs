@@ -225,8 +225,6 @@ namespace Welletec.Pilot.DataClasses
     [Serializable]
     public class DMetadata
     {
-        public long Version { get; set; }
-
         public List<DType> Types { get; set; } = new List<DType>();
     }
 
@@ -235,8 +233,6 @@ namespace Welletec.Pilot.DataClasses
     public class DDatabaseInfo
     {
         public Guid DatabaseId { get; set; }
-
-        public string DatabaseName { get; set; }
 
         public DPerson Person { get; set; }
     }

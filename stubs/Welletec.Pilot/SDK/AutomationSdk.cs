@@ -56,9 +56,7 @@ namespace Welletec.Pilot.SDK.Automation
 {
     public enum TriggerType
     {
-        Manual,
-        ObjectCreated,
-        ObjectChanged
+        Manual
     }
 
     /// <summary>Collects the changes an activity makes; applied by the host after the run.</summary>

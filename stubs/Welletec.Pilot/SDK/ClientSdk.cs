@@ -23,10 +23,7 @@ namespace Welletec.Pilot.SDK
 
     public enum PilotBalloonIcon
     {
-        None,
-        Info,
-        Warning,
-        Error
+        Info
     }
 
     public interface IPilotDialogService

@@ -141,7 +141,6 @@ namespace Welletec.Pilot.Server.Api
         private readonly CallbackRelay _relay = new CallbackRelay();
         private IConnectionLostListener _listener;
         private IPilotSession _session;
-        private Timer _heartbeat;
 
         public HttpPilotClient(string connectionString, IWebProxy proxy)
         {
@@ -167,7 +166,8 @@ namespace Welletec.Pilot.Server.Api
             {
                 throw new PilotServerOfflineException($"The server {_server} is offline", e);
             }
-            _heartbeat = new Timer(Heartbeat, _session, HEARTBEAT_PERIOD, HEARTBEAT_PERIOD);
+            var session = _session;
+            new Thread(() => Heartbeat(session)) { IsBackground = true, Name = "Pilot server heartbeat" }.Start();
         }
 
         public void Disconnect()
@@ -212,38 +212,48 @@ namespace Welletec.Pilot.Server.Api
         {
             lock (_relay)
             {
-                _heartbeat?.Dispose();
-                _heartbeat = null;
                 var session = _session;
                 _session = null;
                 return session;
             }
         }
 
-        private void Heartbeat(object state)
+        /// <summary>
+        /// Pings the session on a thread of its own until it is closed or replaced; the first failure
+        /// is reported to the listener, on this thread.
+        /// </summary>
+        private void Heartbeat(IPilotSession session)
         {
-            var session = (IPilotSession)state;
-            try
+            while (true)
             {
-                session.Ping();
-            }
-            catch (Exception e)
-            {
-                // Only the first failure of the current session is reported.
-                lock (_relay)
-                {
-                    if (_session != session)
-                        return;
-                }
-                StopSession();
+                Thread.Sleep(HEARTBEAT_PERIOD);
                 try
                 {
-                    _listener?.ConnectionLost(new PilotServerOfflineException("Connection to the server is lost", e));
+                    lock (_relay)
+                    {
+                        if (_session != session)
+                            return;
+                    }
+                    session.Ping();
                 }
-                catch (Exception listenerError)
+                catch (Exception e)
                 {
-                    // The listener runs on the heartbeat's thread, where an escaping error would end the process.
-                    Console.Error.WriteLine("Reconnecting failed: " + listenerError.Message);
+                    lock (_relay)
+                    {
+                        if (_session != session)
+                            return;
+                        _session = null;
+                    }
+                    try
+                    {
+                        _listener?.ConnectionLost(new PilotServerOfflineException("Connection to the server is lost", e));
+                    }
+                    catch (Exception listenerError)
+                    {
+                        // An error escaping this thread would end the process.
+                        Console.Error.WriteLine("Reconnecting failed: " + listenerError.Message);
+                    }
+                    return;
                 }
             }
         }
