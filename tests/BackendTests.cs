@@ -4,11 +4,9 @@ using System.Linq;
 using Pilot.Xps.BackendImpl;
 using Pilot.Xps.Domain.Context;
 using Pilot.Xps.Domain.Signatures;
-using Pilot.Xps.Domain.Tools;
 using Welletec.Pilot.Common.Connection;
 using Welletec.Pilot.Common.DataProtection;
 using Welletec.Pilot.DataClasses;
-using Welletec.Pilot.DataModifier;
 using Welletec.Pilot.Server.Api;
 using Xunit;
 
@@ -65,26 +63,40 @@ namespace Tests
         }
 
         [Fact]
-        public void A_replaced_signature_file_is_sent_stored_and_read_back_by_snapshot_date()
+        public void A_stored_signature_replaces_its_spot_file_signs_its_request_and_is_read_back_by_snapshot_date()
         {
             var signer = new XpsDocumentSigner(_backend, _fileLoader, _fileStorage);
             var document = _backend.GetObject(TestServer.DocumentId);
             Assert.Equal(TestServer.StoredSignature, signer.GetSignatures(document).Single().Data);
 
-            // What the signer does with a new signature: the file of its spot is replaced.
             var before = DateTime.UtcNow;
-            var newSignature = new byte[] { 9, 8, 7 };
-            var fileName = SignatureFiles.GetFileName(TestServer.SpotId);
-            var modifier = new Modifier(_backend);
-            modifier.Edit(document).AddOrReplaceFile(new DocumentInfo(fileName, new DigitalSignature(newSignature).Serialize().ReadFully()), fileName, _fileStorage);
-            modifier.Apply();
+            var newSignature = XpsDomainTests.SignaturePackage("_x0033_f2e1d0c-b9a8-4765-8432-10fedcba9876");
+            var otherFileSignature = XpsDomainTests.SignaturePackage(TestServer.OtherFileSpotId.ToString());
+            signer.StoreSignatures(document, new[] { newSignature, otherFileSignature });
 
             Assert.Empty(Directory.GetFiles(_storageFolder));
             var changed = _backend.GetObject(TestServer.DocumentId);
-            Assert.Equal(2, changed.ActualFileSnapshot.Files.Count);
-            Assert.Equal(newSignature, signer.GetSignatures(changed).Single().Data);
+            Assert.Equal(4, changed.ActualFileSnapshot.Files.Count);
+            Assert.Equal(new[] { TestServer.SpotId, TestServer.OtherFileSpotId }, signer.GetSignatures(changed).Select(s => s.SpotId).OrderBy(id => id != TestServer.SpotId));
+            // The requests that the signatures fill are signed, so that they are not offered again.
+            var requests = changed.ActualFileSnapshot.Files.SelectMany(f => f.Signatures).ToList();
+            Assert.Equal(SignatureFiles.GetFileName(TestServer.OtherFileSpotId), requests.Single(r => r.Id == TestServer.OtherFileSpotId).Sign);
+            Assert.Null(requests.Single(r => r.Id == TestServer.StartedTaskSpotId).Sign);
             Assert.Equal(TestServer.StoredSignature, signer.GetSignatures(changed, before).Single().Data);
             Assert.Empty(signer.GetSignatures(changed, new DateTime(2019, 1, 1)));
+        }
+
+        [Fact]
+        public void A_task_state_comes_back_as_the_Guid_that_decides_whether_its_requests_can_be_signed()
+        {
+            // PilotSignatureProxy.IsRelatedTaskStarted reads it through DValue.GuidValue; the proxy itself
+            // implements WPF signatures, which Mono can't load.
+            var document = _backend.GetObject(TestServer.DocumentId);
+            var states = new[] { TestServer.StartedTaskSpotId, TestServer.RevokedTaskSpotId, TestServer.NotStartedTaskSpotId }
+                .Select(spot => document.ActualFileSnapshot.Files.SelectMany(f => f.Signatures).Single(r => r.Id == spot).ObjectId)
+                .Select(task => _backend.GetObject(task).Attributes["state"].GuidValue);
+
+            Assert.Equal(new Guid?[] { Guid.Parse("e1000000-0000-4000-8000-000000000001"), SystemStates.TASK_REVOKED_STATE_ID, SystemStates.NONE_STATE_ID }, states);
         }
     }
 }

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Packaging;
 using System.Security.Cryptography.X509Certificates;
 using Pilot.Xps.Domain;
 using Pilot.Xps.Domain.CertificateStorage;
 using Pilot.Xps.Domain.Labels;
 using Pilot.Xps.Domain.Print;
+using Pilot.Xps.Domain.Signatures;
 using Welletec.Pilot.DataClasses;
 using Xunit;
 
@@ -144,6 +146,32 @@ namespace Tests
             Assert.Equal(certificate.Thumbprint, storage.GetCertificate2(new DPerson { Login = "demo_user" }).Thumbprint);
             Assert.Null(storage.GetCertificate2(new DPerson { Login = "designer" }));
             Assert.Null(storage.GetCertificate2(new DPerson { Login = "xps_service" }));
+        }
+
+        /// <summary>A stored signature package: the origin part and one signature part whose element has the given Id.</summary>
+        internal static DigitalSignature SignaturePackage(string signatureElementId)
+        {
+            const string relationships = "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/";
+            var stream = new MemoryStream();
+            using (var package = Package.Open(stream, FileMode.Create))
+            {
+                var origin = package.CreatePart(new Uri("/package/services/digital-signature/origin.psdsor", UriKind.Relative), "application/vnd.openxmlformats-package.digital-signature-origin");
+                package.CreateRelationship(origin.Uri, TargetMode.Internal, relationships + "origin");
+                var signature = package.CreatePart(new Uri("/package/services/digital-signature/xml-signature/1.psdsxs", UriKind.Relative), "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml");
+                origin.CreateRelationship(signature.Uri, TargetMode.Internal, relationships + "signature");
+                using (var writer = new StreamWriter(signature.GetStream()))
+                    writer.Write($"<Signature Id=\"{signatureElementId}\" xmlns=\"http://www.w3.org/2000/09/xmldsig#\" />");
+            }
+            return new DigitalSignature(stream.ToArray());
+        }
+
+        [Fact]
+        public void DigitalSignature_SpotId_decodes_the_signature_element_Id()
+        {
+            // XPS stores the spot id as an XML name: one that starts with a digit is encoded.
+            Assert.Equal(TestServer.SpotId, SignaturePackage("_x0033_f2e1d0c-b9a8-4765-8432-10fedcba9876").SpotId);
+            var letterFirst = Guid.Parse("a1b2c3d4-0000-4000-8000-000000000001");
+            Assert.Equal(letterFirst, SignaturePackage(letterFirst.ToString()).SpotId);
         }
 
         private class Settings : ICertificateStorageSettings

@@ -15,6 +15,7 @@ using Pilot.Xps.Entities;
 using Pilot.Xps.Server;
 using Welletec.Pilot.Common.Connection;
 using Welletec.Pilot.Common.DataProtection;
+using Welletec.Pilot.Server.Api;
 using Xunit;
 
 namespace Tests
@@ -86,6 +87,42 @@ namespace Tests
             Assert.Equal("Document not found", Assert.ThrowsAny<Exception>(() => xpsService.SignDocument(Guid.NewGuid(), 1)).Message);
             Assert.Equal("Person not found", Assert.ThrowsAny<Exception>(() => xpsService.SignDocument(TestServer.DocumentId, 99)).Message);
             Assert.Equal("Certificate not found", Assert.ThrowsAny<Exception>(() => xpsService.SignDocument(TestServer.DocumentId, new[] { 2 }, 1)).Message);
+        }
+
+        [Fact]
+        public void MergeXpsDocument_of_an_unknown_document_gives_null_at_the_caller()
+        {
+            Assert.Null(XpsService().MergeXpsDocument(Guid.NewGuid()));
+        }
+
+        public interface ISigningCheck
+        {
+            void Check();
+        }
+
+        private class FailingCheck : ISigningCheck
+        {
+            // SignatureException is not serializable.
+            public void Check() => throw new SignatureException("No root certificate", true);
+        }
+
+        [Fact]
+        public void An_error_that_cant_be_serialized_reaches_the_caller_with_its_message_and_the_handler_stays_registered()
+        {
+            var credentials = ConnectionCredentials.GetConnectionCredentials(new ConnectionParams
+            {
+                Server = _server.Url, UserName = "xps_service", Password = SecureStringEx.ConvertToSecureString("xps")
+            });
+            using (var handlerClient = new HttpPilotClient(credentials.GetConnectionString(), credentials.GetConnectionProxy()))
+            {
+                handlerClient.Connect(false);
+                handlerClient.GetAuthenticationApi().Login(credentials.DatabaseName, credentials.Username, credentials.ProtectedPassword, false, 100);
+                new RemoteCommandsApi(handlerClient.GetServerCommandApi, "Test").RegisterCommandHandler<ISigningCheck>(new FailingCheck());
+
+                var check = Connect().GetServerCommandProxy<ISigningCheck>("Test");
+                Assert.Equal("No root certificate", Assert.ThrowsAny<Exception>(() => check.Check()).Message);
+                Assert.Equal("No root certificate", Assert.ThrowsAny<Exception>(() => check.Check()).Message);
+            }
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace PilotServer
                 {
                     Id = (Guid)o.Attribute("id"),
                     TypeId = (int)o.Attribute("type"),
-                    Attributes = o.Elements("attribute").ToDictionary(a => (string)a.Attribute("name"), a => new DValue((string)a.Attribute("value"))),
+                    Attributes = o.Elements("attribute").ToDictionary(a => (string)a.Attribute("name"), a => new DValue(ParseValue((string)a.Attribute("value")))),
                 };
                 obj.ActualFileSnapshot.Created = ((DateTime?)o.Attribute("created") ?? DateTime.UtcNow).ToUniversalTime();
                 foreach (var f in o.Elements("file"))
@@ -82,6 +82,9 @@ namespace PilotServer
             }
             return db;
         }
+
+        /// <summary>An attribute value that is a Guid (a task's state) is given as a Guid, any other as text.</summary>
+        private static object ParseValue(string value) => Guid.TryParse(value, out var id) ? (object)id : value;
 
         public DObject[] GetObjects(Guid[] ids)
         {

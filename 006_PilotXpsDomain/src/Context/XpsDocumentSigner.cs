@@ -41,13 +41,21 @@ namespace Pilot.Xps.Domain.Context
                 var builder = new SignatureBuilder(_backend, new XpsPartLoader(files, _fileLoader));
                 signatures = builder.BuildSignatureWithRequestForAllPositions(context, document, positions, certificate);
             }
+            StoreSignatures(document, signatures);
+        }
 
+        /// <summary>Keeps each signature as the file of its spot, in one change of the document.</summary>
+        internal void StoreSignatures(INObject document, IEnumerable<DigitalSignature> signatures)
+        {
             var modifier = new Modifier(_backend);
             var change = modifier.Edit(document);
             foreach (var signature in signatures)
             {
                 var fileName = SignatureFiles.GetFileName(signature.SpotId);
                 change.AddOrReplaceFile(new DocumentInfo(fileName, signature.Serialize().ReadFully()), fileName, _fileStorage);
+                // The request that the signature fills is signed from now on, so that it is not offered again.
+                foreach (var request in change.Change.New.ActualFileSnapshot.Files.SelectMany(f => f.Signatures).Where(r => r.Id == signature.SpotId))
+                    request.Sign = fileName;
             }
             modifier.Apply();
         }

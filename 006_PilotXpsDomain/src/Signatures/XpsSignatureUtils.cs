@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Packaging;
 using System.Linq;
 using System.Windows.Xps.Packaging;
+using System.Xml;
 using System.Xml.Linq;
 using Pilot.Xps.Entities;
 
@@ -22,12 +23,15 @@ namespace Pilot.Xps.Domain.Signatures
         private const string OriginContentType = "application/vnd.openxmlformats-package.digital-signature-origin";
         private static readonly Uri DefaultOriginUri = new Uri("/package/services/digital-signature/origin.psdsor", UriKind.Relative);
 
-        /// <summary>The Id of the signature element, which XPS sets to the spot the signature fills.</summary>
+        /// <summary>
+        /// The Id of the signature element, which XPS sets to the spot the signature fills, encoded
+        /// as an XML name (a spot id that starts with a digit is stored as "_x0033_f2e...").
+        /// </summary>
         public static Guid GetSignatureId(Package signature)
         {
             var signaturePart = GetSignatureParts(signature).Single();
             using (var stream = signaturePart.GetStream(FileMode.Open, FileAccess.Read))
-                return Guid.Parse((string)XElement.Load(stream).Attribute("Id"));
+                return Guid.Parse(XmlConvert.DecodeName((string)XElement.Load(stream).Attribute("Id")));
         }
 
         /// <summary>A stable id for a position of a database.</summary>

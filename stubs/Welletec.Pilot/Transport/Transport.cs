@@ -63,10 +63,13 @@ namespace Welletec.Pilot.Transport
         public static string[] TypesOf(MethodBase method) => method.GetParameters().Select(p => p.ParameterType.FullName).ToArray();
     }
 
+    /// <summary>A value as bytes; null, which the formatter can't write, travels as no bytes.</summary>
     internal static class Bytes
     {
         public static byte[] Write(object value)
         {
+            if (value == null)
+                return new byte[0];
             using (var stream = new MemoryStream())
             {
                 new BinaryFormatter().Serialize(stream, value);
@@ -76,6 +79,8 @@ namespace Welletec.Pilot.Transport
 
         public static object Read(byte[] data)
         {
+            if (data.Length == 0)
+                return null;
             using (var stream = new MemoryStream(data))
                 return new BinaryFormatter().Deserialize(stream);
         }
@@ -149,7 +154,18 @@ namespace Welletec.Pilot.Transport
             }
         }
 
-        public static byte[] WriteException(Exception exception) => Bytes.Write(exception);
+        /// <summary>The exception as bytes; one that can't be serialized is sent as an exception with its message.</summary>
+        public static byte[] WriteException(Exception exception)
+        {
+            try
+            {
+                return Bytes.Write(exception);
+            }
+            catch (SerializationException)
+            {
+                return Bytes.Write(new Exception(exception.Message));
+            }
+        }
     }
 
     public static class TransportClient
