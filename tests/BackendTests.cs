@@ -4,8 +4,6 @@ using System.Linq;
 using Pilot.Xps.BackendImpl;
 using Pilot.Xps.Domain.Context;
 using Pilot.Xps.Domain.Signatures;
-using Welletec.Pilot.Common.Connection;
-using Welletec.Pilot.Common.DataProtection;
 using Welletec.Pilot.DataClasses;
 using Welletec.Pilot.Server.Api;
 using Xunit;
@@ -22,15 +20,7 @@ namespace Tests
 
         public BackendTests(TestServer server)
         {
-            var credentials = ConnectionCredentials.GetConnectionCredentials(new ConnectionParams
-            {
-                Server = server.Url,
-                UserName = "xps_service",
-                Password = SecureStringEx.ConvertToSecureString("xps"),
-            });
-            _client = new HttpPilotClient(credentials.GetConnectionString(), credentials.GetConnectionProxy());
-            _client.Connect(false);
-            _client.GetAuthenticationApi().Login(credentials.DatabaseName, credentials.Username, credentials.ProtectedPassword, false, 100);
+            _client = server.LoginAsXpsService();
 
             var serverApi = _client.GetServerApi(null);
             var fileArchiveApi = _client.GetFileArchiveApi();

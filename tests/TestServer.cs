@@ -5,7 +5,10 @@ using System.Net;
 using System.Net.Sockets;
 using Pilot.Xps.Domain.Signatures;
 using Pilot.Xps.Domain.Tools;
+using Welletec.Pilot.Common.Connection;
+using Welletec.Pilot.Common.DataProtection;
 using Welletec.Pilot.DataClasses;
+using Welletec.Pilot.Server.Api;
 
 namespace Tests
 {
@@ -74,6 +77,21 @@ namespace Tests
         public int Port { get; }
 
         public string Url => $"http://localhost:{Port}/bim";
+
+        /// <summary>A client of the server stand-in, connected and logged in as the XPS service.</summary>
+        public HttpPilotClient LoginAsXpsService()
+        {
+            var credentials = ConnectionCredentials.GetConnectionCredentials(new ConnectionParams
+            {
+                Server = Url,
+                UserName = "xps_service",
+                Password = SecureStringEx.ConvertToSecureString("xps"),
+            });
+            var client = new HttpPilotClient(credentials.GetConnectionString(), credentials.GetConnectionProxy());
+            client.Connect(false);
+            client.GetAuthenticationApi().Login(credentials.DatabaseName, credentials.Username, credentials.ProtectedPassword, false, 100);
+            return client;
+        }
 
         public void Start()
         {

@@ -15,7 +15,6 @@ using Pilot.Xps.Entities;
 using Pilot.Xps.Server;
 using Welletec.Pilot.Common.Connection;
 using Welletec.Pilot.Common.DataProtection;
-using Welletec.Pilot.Server.Api;
 using Xunit;
 
 namespace Tests
@@ -109,14 +108,8 @@ namespace Tests
         [Fact]
         public void An_error_that_cant_be_serialized_reaches_the_caller_with_its_message_and_the_handler_stays_registered()
         {
-            var credentials = ConnectionCredentials.GetConnectionCredentials(new ConnectionParams
+            using (var handlerClient = _server.LoginAsXpsService())
             {
-                Server = _server.Url, UserName = "xps_service", Password = SecureStringEx.ConvertToSecureString("xps")
-            });
-            using (var handlerClient = new HttpPilotClient(credentials.GetConnectionString(), credentials.GetConnectionProxy()))
-            {
-                handlerClient.Connect(false);
-                handlerClient.GetAuthenticationApi().Login(credentials.DatabaseName, credentials.Username, credentials.ProtectedPassword, false, 100);
                 new RemoteCommandsApi(handlerClient.GetServerCommandApi, "Test").RegisterCommandHandler<ISigningCheck>(new FailingCheck());
 
                 var check = Connect().GetServerCommandProxy<ISigningCheck>("Test");
