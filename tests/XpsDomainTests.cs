@@ -98,6 +98,16 @@ namespace Tests
             Assert.Equal(pages, PagesPrintOrder.Parse(range, 6, 4));
         }
 
+        [Theory]
+        [InlineData("2-", true)]
+        [InlineData("-", true)]
+        [InlineData("0", false)]
+        [InlineData("1,x", false)]
+        public void PagesPrintOrder_Validate_checks_syntax_with_no_last_page(string range, bool valid)
+        {
+            Assert.Equal(valid, PagesPrintOrder.Validate(range));
+        }
+
         [Fact]
         public void Format_matches_keys_in_any_case_formats_by_value_type_and_keeps_unknown_keys()
         {
@@ -113,12 +123,16 @@ namespace Tests
                 .Format(values, System.Globalization.CultureInfo.InvariantCulture);
 
             Assert.Equal($"BIM-001 2024.05.10 {{count:000}} {2.5:0.00} {{missing}}", text);
+            // A key whose value is null gives empty text.
+            Assert.Equal("[]", "[{code}]".Format(new Dictionary<string, object> { ["code"] = null }, System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Equal("[]", "[{code}]".Format(new Dictionary<string, string> { ["code"] = null }));
         }
 
         [Theory]
         [InlineData("<TextBlock FontSize=\"12\">{code}</TextBlock>", "{code}", "<TextBlock FontSize=\"12\">{code}</TextBlock>")]
         [InlineData("<TextBlock Text=\"{code}\" FontSize=\"12\" />", "{code}", "<TextBlock  FontSize=\"12\" >{code}</TextBlock>")]
         [InlineData("<TextBlock Text=\"attr\">content</TextBlock>", "content", "<TextBlock >content</TextBlock>")]
+        [InlineData("<TextBlock FontSize=\"12\">12</TextBlock>", "12", "<TextBlock FontSize=\"12\">12</TextBlock>")]
         [InlineData(null, "", "<TextBlock></TextBlock>")]
         public void TextBlockXamlHandler_moves_the_text_into_a_paired_element(string xaml, string value, string normal)
         {

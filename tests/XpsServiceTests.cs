@@ -15,6 +15,7 @@ using Pilot.Xps.Entities;
 using Pilot.Xps.Server;
 using Welletec.Pilot.Common.Connection;
 using Welletec.Pilot.Common.DataProtection;
+using Welletec.Pilot.Server.Api;
 using Xunit;
 
 namespace Tests
@@ -150,6 +151,41 @@ namespace Tests
                 {
                     Thread.Sleep(500);
                 }
+            }
+        }
+
+        private class NoListener : IConnectionListener
+        {
+            public void Connected()
+            {
+            }
+
+            public void Disconnected(Exception exception = null)
+            {
+            }
+        }
+
+        [Fact]
+        public void Disconnect_while_the_lost_server_stays_away_returns_and_ends_reconnecting()
+        {
+            using (var server = new TestServer())
+            {
+                var settings = new ServiceSettings(new NameValueCollection { ["Server"] = server.Url, ["UserName"] = "xps_service", ["Password"] = "xps" });
+                var credentials = ConnectionCredentials.GetConnectionCredentials(settings.ConnectionParams);
+                var connection = new ConnectionService(new HttpPilotClient(credentials.GetConnectionString(), null), credentials, new NoListener(), settings);
+                connection.FirstConnect();
+
+                server.Stop();
+                while (connection.IsConnected)
+                    Thread.Sleep(100);
+                var disconnect = new Thread(connection.Disconnect) { IsBackground = true };
+                disconnect.Start();
+                Assert.True(disconnect.Join(TimeSpan.FromSeconds(10)));
+
+                // A reconnect attempt comes every 5 seconds: none may follow the disconnect.
+                server.Start();
+                Thread.Sleep(7000);
+                Assert.False(connection.IsConnected);
             }
         }
     }

@@ -44,8 +44,8 @@ namespace Welletec.Pilot.Bim.SDK.RengaModuleSample
                 return;
 
             // Started with "--init" and not awaited, so plug-in construction does not block on it
-            // and its exit code is ignored.
-            var protocolHandlerApp = new Process
+            // and its exit code is ignored; disposing releases the handle, not the process.
+            using (var protocolHandlerApp = new Process
             {
                 StartInfo =
                 {
@@ -53,8 +53,10 @@ namespace Welletec.Pilot.Bim.SDK.RengaModuleSample
                     FileName = rengaProtocolHandlerPath,
                     Arguments = "--init"
                 }
-            };
-            protocolHandlerApp.Start();
+            })
+            {
+                protocolHandlerApp.Start();
+            }
         }
 
         public void Build(IMenuBuilder builder, IObjectNodeContext context)

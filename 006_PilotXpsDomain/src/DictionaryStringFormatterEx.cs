@@ -75,8 +75,8 @@ namespace Pilot.Xps.Domain
                 }
                 else
                 {
-                    // A null value throws here.
-                    builder.Replace(keyStr, replacementKey.ToString());
+                    // A null value gives empty text.
+                    builder.Replace(keyStr, replacementKey?.ToString());
                 }
             }
 
@@ -94,14 +94,14 @@ namespace Pilot.Xps.Domain
                 // {Date:dd} is dropped and the raw string replaces it.
                 string[] keyValue = match.Split(new char[] { ':' });
 
-                // Unlike the object version this runs even without placeholders, and a null value
-                // throws in ToString.
+                // Unlike the object version this runs even without placeholders; a null value gives
+                // empty text.
                 attributes = new Dictionary<string, string>(attributes, StringComparer.OrdinalIgnoreCase);
 
                 string replacementKey = attributes.ContainsKey(keyValue[0]) ? attributes[keyValue[0]] : "{" + match + "}";
 
                 string keyStr = "{" + match + "}";
-                builder.Replace(keyStr, replacementKey.ToString());
+                builder.Replace(keyStr, replacementKey);
             }
 
             return builder.ToString();

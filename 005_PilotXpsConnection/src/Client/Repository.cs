@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Welletec.Pilot.Server.Api.Contracts;
 using Welletec.Pilot.Transport;
@@ -9,7 +9,7 @@ namespace Pilot.Xps.Connection.Client
     public class Repository : IRepository, ICallbackListener
     {
         private readonly IServerApi _serverApi;
-        private readonly Dictionary<Guid, TaskCompletionSource<ServerCommandRequestResult>> _serverCommands = new Dictionary<Guid, TaskCompletionSource<ServerCommandRequestResult>>();
+        private readonly ConcurrentDictionary<Guid, TaskCompletionSource<ServerCommandRequestResult>> _serverCommands = new ConcurrentDictionary<Guid, TaskCompletionSource<ServerCommandRequestResult>>();
 
         public Repository(IServerApi serverApi)
         {
@@ -45,7 +45,7 @@ namespace Pilot.Xps.Connection.Client
 
         private void UpdateCommandResult(Guid requestId, byte[] data, ServerCommandResult result)
         {
-            if (_serverCommands.TryGetValue(requestId, out var cts))
+            if (_serverCommands.TryRemove(requestId, out var cts))
             {
                 cts.SetResult(new ServerCommandRequestResult(data, (ServerCommandResult)(byte)result));
             }
@@ -53,7 +53,7 @@ namespace Pilot.Xps.Connection.Client
 
         private void UpdateCommandError(Guid requestId, Exception exception)
         {
-            if (_serverCommands.TryGetValue(requestId, out var cts))
+            if (_serverCommands.TryRemove(requestId, out var cts))
             {
                 cts.SetException(exception);
             }

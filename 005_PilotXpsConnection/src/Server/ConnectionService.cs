@@ -70,6 +70,8 @@ namespace Pilot.Xps.Connection.Server
             {
                 try
                 {
+                    // Ends a reconnect loop that runs on another thread.
+                    _isForceDisconnected = true;
                     _client.Disconnect();
                     IsConnected = false;
                     _connectionListener.Disconnected();
@@ -92,8 +94,10 @@ namespace Pilot.Xps.Connection.Server
             lock (_locker)
             {
                 IsConnected = false;
-                Connect();
             }
+            // Each attempt takes the lock in ConnectionProcess; the waits between them don't hold
+            // it, so Disconnect is not blocked while the server stays away.
+            Connect();
         }
 
         public static bool ReconnectCouldHelp(Exception ex)

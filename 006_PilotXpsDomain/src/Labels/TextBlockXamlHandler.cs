@@ -87,12 +87,12 @@ namespace Pilot.Xps.Domain.Labels
             var str = _textBlockXaml.ToString();
             if (regex.IsMatch(str))
             {
-                var value = regex.Match(str).Groups["value"].Value;
+                var group = regex.Match(str).Groups["value"];
+                var value = group.Value;
                 if (!string.IsNullOrEmpty(value))
                 {
-                    // StringBuilder.Replace removes every occurrence of the value text, including
-                    // any inside attribute values.
-                    _textBlockXaml.Replace(value, "");
+                    // Only the content is removed, so the same text inside an attribute value stays.
+                    _textBlockXaml.Remove(group.Index, group.Length);
                     return RemoveNewLines(value);
                 }
             }

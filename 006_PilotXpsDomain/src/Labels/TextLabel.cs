@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 using System.Xml.Linq;
@@ -438,7 +439,7 @@ namespace Pilot.Xps.Domain.Labels
 
         /// <summary>
         /// Missing and unparsable values both read as 0, so 0 cannot be told apart from absent.
-        /// Parsing uses the current culture.
+        /// Parsing uses the invariant culture, the form in which XML stores numbers.
         /// </summary>
         private double GetDoubleAttribute(string attributeName)
         {
@@ -448,7 +449,7 @@ namespace Pilot.Xps.Domain.Labels
                 return 0.0d;
             }
 
-            if (!double.TryParse(attribute.Value, out var value))
+            if (!double.TryParse(attribute.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
             {
                 return 0.0d;
             }
@@ -464,8 +465,7 @@ namespace Pilot.Xps.Domain.Labels
             }
             else
             {
-                // XElement stores doubles in invariant XML form, while GetDoubleAttribute parses
-                // with the current culture.
+                // XElement stores doubles in invariant XML form, which GetDoubleAttribute reads.
                 TextLabelXElement.SetAttributeValue(attributeName, value);
             }
         }
@@ -474,7 +474,8 @@ namespace Pilot.Xps.Domain.Labels
         {
             var attr = TextLabelXElement.Attribute(attrName);
 
-            if (attr != null)
+            // A null value removes the attribute, or leaves it missing.
+            if (attr != null || value == null)
             {
                 TextLabelXElement.SetAttributeValue(attrName, value);
             }

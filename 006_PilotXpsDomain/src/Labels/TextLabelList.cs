@@ -65,8 +65,9 @@ namespace Pilot.Xps.Domain.Labels
         /// </summary>
         public void SetTextLabelsOffsets(TextLabelList textLabelsToMove)
         {
-            // Labels are matched by position, not by name.
-            var textLabelToMoveNames = textLabelsToMove.Select(x => x.TextLabelXElement);
+            // Labels are matched by position, not by name; labels past the end of this list have
+            // nothing to copy and are left as they are.
+            var textLabelToMoveNames = textLabelsToMove.Select(x => x.TextLabelXElement).Take(Count);
 
             if (!this.Any())
             {
@@ -81,8 +82,7 @@ namespace Pilot.Xps.Domain.Labels
                     element.Value = string.Empty;
                 }
 
-                // ElementAt throws when textLabelsToMove has more items than this list. Each call
-                // also walks the list from the start.
+                // Each call walks the list from the start.
                 var shadow = this.Select(x => x.TextLabelXElement).ElementAt(i);
 
                 var leftAttribute = shadow.Attribute("Canvas.Left");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Xps;
 
 namespace Pilot.Xps.Domain.Print
@@ -74,11 +75,14 @@ namespace Pilot.Xps.Domain.Print
         }
 
 		/// <summary>
-		/// Checks syntax only, with no upper page limit.
+		/// Checks syntax only, with no upper page limit: the largest page number in the text stands
+		/// for the last page, so an open range is not built up to Int32.MaxValue.
 		/// </summary>
 		public static bool Validate(string text)
 		{
-			return PagesPrintOrder.Validate(text, Int32.MaxValue);
+			var lastPage = Regex.Matches(text ?? string.Empty, @"\d+").Cast<Match>()
+				.Select(m => int.TryParse(m.Value, out var page) ? page : 1).DefaultIfEmpty(1).Max();
+			return PagesPrintOrder.Validate(text, Math.Max(lastPage, 1));
 		}
 
 		public static bool Validate(string text, int maxPage)

@@ -71,12 +71,11 @@ namespace Pilot.Xps.Domain.Render
                     // A group's page number is resolved through the fixed documents in document
                     // order, so it counts pages across the whole sequence.
                     PackagePart sourcePagePart = GetSourcePagePart(sourcePackage, graphicLayerElementses[0].PageNumber);
-                    // Returning here skips all later groups. Groups already written stay in the
-                    // output, which is returned without rewinding its position.
+                    // Only this group is skipped; the later groups are still written.
                     if (sourcePagePart == null)
                     {
                         // if page's document has been removed before transformation occured
-                        return outputStream;
+                        continue;
                     }
 
                     // Filled by the layer builders with temporary PNG files. They are embedded
@@ -518,8 +517,8 @@ namespace Pilot.Xps.Domain.Render
                 var height = imageInfo.Height * 96 / imageInfo.VerticalResolution;
                 // b1 and b2 are the scaled sizes used to anchor Bottom and Right alignment, so the
                 // offset counts from that page edge to the image edge.
-                var b1 = height * graphicLayerElement.Scale.X;
-                var b2 = width * graphicLayerElement.Scale.Y;
+                var b1 = height * graphicLayerElement.Scale.Y;
+                var b2 = width * graphicLayerElement.Scale.X;
 
                 double x = graphicLayerElement.OffsetX;
                 double y = graphicLayerElement.OffsetY;
@@ -588,7 +587,7 @@ namespace Pilot.Xps.Domain.Render
         private static PackagePart GetSourcePagePart(Package sourcePackage, int pageNumber)
         {
             var sourceFixedPages = sourcePackage.GetPages();
-            if (pageNumber > sourceFixedPages.Count)
+            if (pageNumber >= sourceFixedPages.Count)
                 throw new Exception(string.Format("Page {0} not found", pageNumber + 1));
 
             var listSourcePart = sourcePackage
@@ -621,12 +620,13 @@ namespace Pilot.Xps.Domain.Render
                     if (pageContent == null)
                         throw new Exception(string.Format("Page {0} not found", pageNumber + 1));
 
-                    // The Source attribute is relative, so the page part is found by URI suffix.
+                    // The Source attribute is relative to the fixed document part, so it is resolved
+                    // against that part's URI.
                     var pageToRotateName = pageContent.Attribute("Source").Value;
+                    var pageToRotateUri = PackUriHelper.ResolvePartUri(sourcePart.Uri, new Uri(pageToRotateName, UriKind.Relative));
 
                     var pageToRotate = sourceFixedPages
-                        .Where(p => p.Uri.OriginalString.EndsWith(pageToRotateName))
-                        .ToList()[i];
+                        .FirstOrDefault(p => PackUriHelper.ComparePartUri(p.Uri, pageToRotateUri) == 0);
 
                     if (pageToRotate == null)
                         throw new Exception(string.Format("Page {0} not found", pageNumber + 1));
@@ -947,10 +947,10 @@ namespace Pilot.Xps.Domain.Render
                         foreach (var pageContent in pagesContents)
                         {
                             var pageSourceName = pageContent.Attribute("Source").Value;
+                            var pageSourceUri = PackUriHelper.ResolvePartUri(sourcePart.Uri, new Uri(pageSourceName, UriKind.Relative));
 
                             var destinationPagePart = packagePages
-                                .Where(p => p.Uri.OriginalString.EndsWith(pageSourceName))
-                                .ToList().FirstOrDefault();
+                                .FirstOrDefault(p => PackUriHelper.ComparePartUri(p.Uri, pageSourceUri) == 0);
 
                             if (destinationPagePart != null)
                             {
@@ -1226,7 +1226,7 @@ namespace Pilot.Xps.Domain.Render
         /// </summary>
         private static Func<XElement, bool> Predicate(bool isFloating)
         {
-            return e => ((bool?)e.Attribute("Floating")).GetValueOrDefault() == isFloating;
+            return e => (!string.IsNullOrEmpty((string)e.Attribute("Floating")) && (bool)e.Attribute("Floating")) == isFloating;
         }
     }
 }

@@ -60,6 +60,11 @@ namespace Pilot.Xps.Domain.Signatures
             }
 
             INOrganisationUnit position = this._backend.GetOrganisationUnit(signature.PositionId);
+            // A position that no longer resolves gives no signer, as in GetReadablePersonTitle.
+            if (position == null || position.Equals(DOrganisationUnit.Null))
+            {
+                return null;
+            }
             return XpsSignatureUtils.Id2Guid(_backend.GetDatabaseId(), position.Id);
         }
 
@@ -76,6 +81,11 @@ namespace Pilot.Xps.Domain.Signatures
             }
 
             INOrganisationUnit position = this._backend.GetOrganisationUnit(signature.PositionId);
+            // A position that no longer resolves gives no signer, as in GetReadablePersonTitle.
+            if (position == null || position.Equals(DOrganisationUnit.Null))
+            {
+                return null;
+            }
             return XpsSignatureUtils.Id2Guid(_backend.GetDatabaseId(), position.Id);
         }
 
