@@ -90,16 +90,15 @@ namespace Welletec.Pilot.Bim.SDK.RengaModuleSample
 
         private static string GetServerUrl(Uri connectionString)
         {
-            var url = connectionString;
             // Any scheme other than https collapses to http, and only host and port are kept, so
             // path and query of the connection string are dropped.
-            var scheme = url.Scheme == Uri.UriSchemeHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
+            var scheme = connectionString.Scheme == Uri.UriSchemeHttps ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
 
             return new UriBuilder
             {
-                Host = url.Host,
+                Host = connectionString.Host,
                 Scheme = scheme,
-                Port = url.Port,
+                Port = connectionString.Port,
             }.Uri.AbsoluteUri.TrimEnd('/');
         }
     }

@@ -27,14 +27,14 @@ namespace Welletec.Pilot.SDK.TaskSample.Extensions
             if (string.IsNullOrEmpty(splitStr))
                 return null;
 
-            var sss = splitStr.Split('*');
-            if (sss.Length != 2)
+            var parts = splitStr.Split('*');
+            if (parts.Length != 2)
                 return null;
 
-            if (!TimeSpan.TryParse(sss[0], out var dayDurationSplit))
+            if (!TimeSpan.TryParse(parts[0], out var dayDurationSplit))
                 return null;
 
-            if (!TimeSpan.TryParse(sss[1], out var timeZoneDurationSplit))
+            if (!TimeSpan.TryParse(parts[1], out var timeZoneDurationSplit))
                 return null;
 
             return new DeadlineSplit(dayDurationSplit, timeZoneDurationSplit);
