@@ -30,7 +30,7 @@ namespace SignMeAsActivity
             object executorValue;
             // If the attribute is missing or not an int array, the role check is skipped and
             // signing goes ahead.
-            if (((IDictionary<string, object>)rootObject.Attributes).TryGetValue("executor", out executorValue))
+            if (rootObject.Attributes.TryGetValue("executor", out executorValue))
             {
                 var attributeExecutor = executorValue as int[];
                 if (attributeExecutor != null)
@@ -70,14 +70,13 @@ namespace SignMeAsActivity
             // their validity period now.
             certCollection = certCollection.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
             certCollection = certCollection.Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DigitalSignature, false);
-            var certCollection2 = new X509Certificate2Collection();
+            var signingCertificates = new X509Certificate2Collection();
             // Signing needs the private key, so certificates without one are dropped.
-            foreach (var cer in certCollection.Cast<X509Certificate2>().Where(cer => cer.HasPrivateKey))
+            foreach (var certificate in certCollection.Cast<X509Certificate2>().Where(certificate => certificate.HasPrivateKey))
             {
-                certCollection2.Add(cer);
+                signingCertificates.Add(certificate);
             }
-            certCollection = certCollection2;
-            return certCollection;
+            return signingCertificates;
         }
         
         private X509Certificate2 SelectCertificate()

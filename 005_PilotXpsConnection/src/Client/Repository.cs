@@ -45,17 +45,17 @@ namespace Pilot.Xps.Connection.Client
 
         private void UpdateCommandResult(Guid requestId, byte[] data, ServerCommandResult result)
         {
-            if (_serverCommands.TryRemove(requestId, out var cts))
+            if (_serverCommands.TryRemove(requestId, out var tcs))
             {
-                cts.SetResult(new ServerCommandRequestResult(data, (ServerCommandResult)(byte)result));
+                tcs.SetResult(new ServerCommandRequestResult(data, result));
             }
         }
 
         private void UpdateCommandError(Guid requestId, Exception exception)
         {
-            if (_serverCommands.TryRemove(requestId, out var cts))
+            if (_serverCommands.TryRemove(requestId, out var tcs))
             {
-                cts.SetException(exception);
+                tcs.SetException(exception);
             }
         }
 

@@ -15,43 +15,35 @@ namespace Pilot.Xps.Connection.Client
 
         public void NotifyChangeset(DChangeset changeset)
         {
-            var repository = _listener;
         }
 
         public void NotifyOrganisationUnitChangeset(OrganisationUnitChangeset changeset)
         {
-            var repository = _listener;
         }
 
         public void NotifyPersonChangeset(PersonChangeset changeset)
         {
-            var repository = _listener;
         }
 
         public void NotifyDMetadataChangeset(DMetadataChangeset changeset)
         {
-            var repository = _listener;
         }
 
         public void NotifySearchResult(DSearchResult searchResult)
         {
-            var repository = _listener;
         }
 
         public void NotifyGeometrySearchResult(DGeometrySearchResult searchResult)
         {
-            var repository = _listener;
         }
 
         public void NotifyDNotificationChangeset(DNotificationChangeset changeset)
         {
-			var repository = _listener;
         }
 
         public void NotifyCommandResult(Guid requestId, byte[] data, ServerCommandResult result)
         {
-            var repository = _listener;
-            repository?.UpdateCommandResult(requestId, data, result);
+            _listener?.UpdateCommandResult(requestId, data, result);
         }
     }
 }
