@@ -33,7 +33,7 @@ namespace Pilot.Xps.Domain
 
             StringBuilder builder = new StringBuilder(format);
 
-            foreach (string match in from Match matche in Regex.Matches(format, @"\{(.+?)\}") select matche.Groups[1].Value)
+            foreach (string match in from Match regexMatch in Regex.Matches(format, @"\{(.+?)\}") select regexMatch.Groups[1].Value)
             {
                 // Splits at the first colon only, so a format like HH:mm stays whole as the format
                 // part.
@@ -44,7 +44,7 @@ namespace Pilot.Xps.Domain
                 attributes = new Dictionary<string, object>(attributes, StringComparer.OrdinalIgnoreCase);
 
                 // An unknown key leaves its placeholder as it was.
-                object replacementKey = attributes.ContainsKey(keyValue[0]) ? attributes[keyValue[0]] : "{" + match + "}";
+                object replacement = attributes.ContainsKey(keyValue[0]) ? attributes[keyValue[0]] : "{" + match + "}";
 
                 string keyStr = "{" + match + "}";
                 // With a format part, only DateTime, long, double, decimal and string are
@@ -52,31 +52,31 @@ namespace Pilot.Xps.Domain
                 // unchanged. Format strings use the current culture, not defaultFormatProvider.
                 if (keyValue.Length > 1)
                 {
-                    if (replacementKey is DateTime)
+                    if (replacement is DateTime)
                     {
-                        builder.Replace(keyStr, ((DateTime)replacementKey).ToString(keyValue[1]));
-                    };
-                    if (replacementKey is long)
+                        builder.Replace(keyStr, ((DateTime)replacement).ToString(keyValue[1]));
+                    }
+                    if (replacement is long)
                     {
-                        builder.Replace(keyStr, ((long)replacementKey).ToString(keyValue[1]));
-                    };
-                    if (replacementKey is double)
+                        builder.Replace(keyStr, ((long)replacement).ToString(keyValue[1]));
+                    }
+                    if (replacement is double)
                     {
-                        builder.Replace(keyStr, ((double)replacementKey).ToString(keyValue[1]));
-                    };
-                    if (replacementKey is decimal)
+                        builder.Replace(keyStr, ((double)replacement).ToString(keyValue[1]));
+                    }
+                    if (replacement is decimal)
                     {
-                        builder.Replace(keyStr, ((decimal)replacementKey).ToString(keyValue[1]));
-                    };
-                    if (replacementKey is string)
+                        builder.Replace(keyStr, ((decimal)replacement).ToString(keyValue[1]));
+                    }
+                    if (replacement is string)
                     {
-                        builder.Replace(keyStr, replacementKey.ToString());
-                    };
+                        builder.Replace(keyStr, replacement.ToString());
+                    }
                 }
                 else
                 {
                     // A null value gives empty text.
-                    builder.Replace(keyStr, replacementKey?.ToString());
+                    builder.Replace(keyStr, replacement?.ToString());
                 }
             }
 
@@ -87,8 +87,8 @@ namespace Pilot.Xps.Domain
         {
             StringBuilder builder = new StringBuilder(format);
 
-            foreach (string match in from Match matche in Regex.Matches(format, @"\{(.+?)\}")
-                                     select matche.Groups[1].Value)
+            foreach (string match in from Match regexMatch in Regex.Matches(format, @"\{(.+?)\}")
+                                     select regexMatch.Groups[1].Value)
             {
                 // Splits at every colon, yet only the key part is used, so a format part such as
                 // {Date:dd} is dropped and the raw string replaces it.
@@ -98,10 +98,10 @@ namespace Pilot.Xps.Domain
                 // empty text.
                 attributes = new Dictionary<string, string>(attributes, StringComparer.OrdinalIgnoreCase);
 
-                string replacementKey = attributes.ContainsKey(keyValue[0]) ? attributes[keyValue[0]] : "{" + match + "}";
+                string replacement = attributes.ContainsKey(keyValue[0]) ? attributes[keyValue[0]] : "{" + match + "}";
 
                 string keyStr = "{" + match + "}";
-                builder.Replace(keyStr, replacementKey);
+                builder.Replace(keyStr, replacement);
             }
 
             return builder.ToString();

@@ -67,7 +67,7 @@ namespace Pilot.Xps.Domain.Labels
         /// Only the listed layout properties are copied. Alignment, offsets and the label Value are
         /// left as the TextLabel constructor sets them for empty markup.
         /// </summary>
-        public static TextLabel GeTextLabelFromTextBlock(TextBlock textBlock)
+        public static TextLabel GetTextLabelFromTextBlock(TextBlock textBlock)
         {
             return new TextLabel(string.Empty)
             {
@@ -121,8 +121,8 @@ namespace Pilot.Xps.Domain.Labels
         /// </summary>
         public static Size MeasureTextblock(TextBlock textBlock, string text)
         {
-            var vdp = System.Windows.Media.VisualTreeHelper.GetDpi(textBlock);
-            var ft = new System.Windows.Media.FormattedText(text,
+            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(textBlock);
+            var formattedText = new System.Windows.Media.FormattedText(text,
                 System.Globalization.CultureInfo.CurrentUICulture,
                     FlowDirection.LeftToRight,
                     new System.Windows.Media.Typeface(textBlock.FontFamily, 
@@ -131,9 +131,9 @@ namespace Pilot.Xps.Domain.Labels
                             textBlock.FontStretch),
                             textBlock.FontSize,
                             System.Windows.Media.Brushes.Black,
-                            vdp.PixelsPerDip);
+                            dpi.PixelsPerDip);
 
-            return new Size(ft.Width, ft.Height);
+            return new Size(formattedText.Width, formattedText.Height);
         }
 
         /// <summary>

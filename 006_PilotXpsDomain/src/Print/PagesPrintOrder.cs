@@ -110,7 +110,7 @@ namespace Pilot.Xps.Domain.Print
 		{
 		    // Bounds below 1 are clamped to 1; reversed bounds produce a descending run, for
 		    // example (5,3) gives 5,4,3.
-		    from = @from > 0 ? from : 1;
+		    from = from > 0 ? from : 1;
 		    to = to > 0 ? to : 1;
 
 		    int count = Math.Abs(from - to) + 1;

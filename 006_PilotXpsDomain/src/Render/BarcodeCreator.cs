@@ -60,7 +60,7 @@ namespace Pilot.Xps.Domain.Render
             }
             if (showText)
             {
-                var textBlock2 = new TextBlock
+                var textBlock = new TextBlock
                 {
                     Text = content,
                     Width = matrix.Width,
@@ -68,21 +68,21 @@ namespace Pilot.Xps.Domain.Render
                 };
                 if (textOnly)
                 {
-                    textBlock2 = new TextBlock { Text = content, TextAlignment = TextAlignment.Center };
-                    imagePathAndTextRoute = XpsWriter.GenerateGlyphsFromTextBlock(textBlock2);
+                    textBlock = new TextBlock { Text = content, TextAlignment = TextAlignment.Center };
+                    imagePathAndTextRoute = XpsWriter.GenerateGlyphsFromTextBlock(textBlock);
                     // Transparent rectangle sized to the text so the canvas bounds cover the
                     // caption even though glyphs carry no measured size.
-                    pathBuilder.AppendFormat(CultureInfo.InvariantCulture, "<Path Data=\"M 0,0 L {0},0 {0},{1} 0,{1} Z\" Opacity=\"0\"/>", textBlock2.ActualWidth, textBlock2.ActualHeight);
+                    pathBuilder.AppendFormat(CultureInfo.InvariantCulture, "<Path Data=\"M 0,0 L {0},0 {0},{1} 0,{1} Z\" Opacity=\"0\"/>", textBlock.ActualWidth, textBlock.ActualHeight);
                 }
                 else
                 {
                     var y = Convert.ToDouble(barcodeHeight, CultureInfo.InvariantCulture);
                     // Caption sits directly under the bars, centered across the full barcode
                     // width.
-                    Canvas.SetTop(textBlock2, y);
-                    imagePathAndTextRoute = XpsWriter.GenerateGlyphsFromTextBlock(textBlock2);
+                    Canvas.SetTop(textBlock, y);
+                    imagePathAndTextRoute = XpsWriter.GenerateGlyphsFromTextBlock(textBlock);
                     // Invisible bounds: barcode width by bar height plus caption height.
-                    pathBuilder.AppendFormat(CultureInfo.InvariantCulture, "<Path Data=\"M 0,0 L {0},0 {0},{1} 0,{1} Z\" Opacity=\"0\"/>", matrix.Width, textBlock2.ActualHeight + y);
+                    pathBuilder.AppendFormat(CultureInfo.InvariantCulture, "<Path Data=\"M 0,0 L {0},0 {0},{1} 0,{1} Z\" Opacity=\"0\"/>", matrix.Width, textBlock.ActualHeight + y);
                 }
                 pathBuilder.Append(imagePathAndTextRoute.Item1);
             }
@@ -172,7 +172,7 @@ namespace Pilot.Xps.Domain.Render
             double offsetY = double.IsNaN(Canvas.GetTop(barcode.TextBlock)) ? 0 : Canvas.GetTop(barcode.TextBlock);
             var imagePathAndTextRoute = XpsWriter.GenerateGlyphsFromTextBlock(barcode.TextBlock);
 
-            string real_barcode;
+            string captionMarkup;
 
             switch (barcode.HorizontalAlignment)
             {
@@ -198,16 +198,16 @@ namespace Pilot.Xps.Domain.Render
             result.AppendFormat(CultureInfo.InvariantCulture, "<Canvas Name=\"barcode\" RenderTransform=\"{2}, 0, 0, {2}, {0}, {1}\">",
                 offsetX.ToString(CultureInfo.InvariantCulture), offsetY.ToString(CultureInfo.InvariantCulture), barcode.Scale);
 
-            real_barcode = imagePathAndTextRoute.Item1;
+            captionMarkup = imagePathAndTextRoute.Item1;
 
-            var xml_barcode = XElement.Parse(real_barcode);
-            var renderAttribute = xml_barcode.Attribute("RenderTransform");
+            var captionElement = XElement.Parse(captionMarkup);
+            var renderAttribute = captionElement.Attribute("RenderTransform");
             // The glyph markup's own transform is reset so only the outer canvas positions and
             // scales the text.
             renderAttribute.Value = "1, 0, 0, 1, 0, 0";
-            real_barcode = xml_barcode.ToString();
+            captionMarkup = captionElement.ToString();
 
-            result.Append(real_barcode);
+            result.Append(captionMarkup);
 
             result.Append("</Canvas>");
             imagePathAndTextRoute = new Tuple<string, Uri, Stream, int>(result.ToString(), imagePathAndTextRoute.Item2, imagePathAndTextRoute.Item3, 0);
@@ -277,23 +277,23 @@ namespace Pilot.Xps.Domain.Render
             result.AppendFormat(CultureInfo.InvariantCulture, "<Path Data=\"{0}\" Fill=\"#000000\" />", barcode.Barcode.Data);
             //measurings of textblock height and textblock shift compensatoin
             var imagePathAndTextRoute = XpsWriter.GenerateGlyphsFromTextBlock(barcode.TextBlock);
-            var area = barcode.Barcode.Data.Bounds.TopRight.X;
+            var width = barcode.Barcode.Data.Bounds.TopRight.X;
             // Bounds include the caption below the bars.
             var height = barcode.Barcode.Data.Bounds.Bottom + barcode.TextBlock.ActualHeight;
-            result.AppendFormat(CultureInfo.InvariantCulture, "<Path Data=\"M 0,0 L {0},0 {0},{1} 0,{1} Z\" Opacity=\"0\"/>", area, height);
-            string real_barcode = imagePathAndTextRoute.Item1;
+            result.AppendFormat(CultureInfo.InvariantCulture, "<Path Data=\"M 0,0 L {0},0 {0},{1} 0,{1} Z\" Opacity=\"0\"/>", width, height);
+            string captionMarkup = imagePathAndTextRoute.Item1;
             double realTextblockWidth = barcode.TextBlock.ActualWidth;
             // Left shift that centers the caption under the bars; a caption wider than the bars
             // gives a negative shift.
-            double area_text = (barcode.Barcode.Data.Bounds.TopRight.X - realTextblockWidth) / 2;
+            double captionShiftX = (barcode.Barcode.Data.Bounds.TopRight.X - realTextblockWidth) / 2;
 
-            var xml_barcode = XElement.Parse(real_barcode);
-            var renderAttribute = xml_barcode.Attribute("RenderTransform");
+            var captionElement = XElement.Parse(captionMarkup);
+            var renderAttribute = captionElement.Attribute("RenderTransform");
             // Moves the caption below the bars by their bottom edge.
-            renderAttribute.Value = string.Format(CultureInfo.InvariantCulture,"1, 0, 0, 1, {0}, {1}", area_text, barcode.Barcode.Data.Bounds.Bottom);
-            real_barcode = xml_barcode.ToString();
+            renderAttribute.Value = string.Format(CultureInfo.InvariantCulture,"1, 0, 0, 1, {0}, {1}", captionShiftX, barcode.Barcode.Data.Bounds.Bottom);
+            captionMarkup = captionElement.ToString();
 
-            result.Append(real_barcode);
+            result.Append(captionMarkup);
 
             result.Append("</Canvas>");
             imagePathAndTextRoute = new Tuple<string, Uri, Stream, int>(result.ToString(), imagePathAndTextRoute.Item2, imagePathAndTextRoute.Item3, 0);

@@ -644,7 +644,7 @@ namespace Pilot.Xps.Domain.Render
         /// </summary>
         public static Tuple<string, Uri, Stream, int> GenerateGlyphsFromTextBlock(TextBlock textBlock)
         {
-            return GenerateGlyphsFromTextLabel(BarcodeLabelsDrawer.GeTextLabelFromTextBlock(textBlock), textBlock, 0, 0);
+            return GenerateGlyphsFromTextLabel(BarcodeLabelsDrawer.GetTextLabelFromTextBlock(textBlock), textBlock, 0, 0);
         }
 
         /// <summary>
