@@ -42,9 +42,9 @@ namespace Pilot.Xps.Domain.Render
         /// null or empty list, the same source stream is returned rather than a copy, so callers
         /// must not assume they got a new stream.
         /// </summary>
-        public Stream InjectGraphicLayerElements(Stream sourceStream, List<GraphicLayerElement> graphicLayerElments)
+        public Stream InjectGraphicLayerElements(Stream sourceStream, List<GraphicLayerElement> graphicLayerElements)
         {
-            if (graphicLayerElments == null || graphicLayerElments.Count == 0)
+            if (graphicLayerElements == null || graphicLayerElements.Count == 0)
                 return sourceStream;
 
             var outputStream = IoUtils.CreateMemoryStream(sourceStream);
@@ -55,22 +55,22 @@ namespace Pilot.Xps.Domain.Render
                 // Groups elements by page number, so each page part is loaded, edited and saved
                 // exactly once, whatever the order of the input list.
                 List<List<GraphicLayerElement>> allGroups = new List<List<GraphicLayerElement>>();
-                foreach (var element in graphicLayerElments.Where(l => l.ContentType == "xaml" || l.ContentType == "bitmap"))
+                foreach (var element in graphicLayerElements.Where(l => l.ContentType == "xaml" || l.ContentType == "bitmap"))
                 {
-                    var group = allGroups.FirstOrDefault(list => list.Any(element1 => element1.PageNumber == element.PageNumber));
+                    var group = allGroups.FirstOrDefault(list => list.Any(grouped => grouped.PageNumber == element.PageNumber));
                     if (group != null)
                         group.Add(element);
                     else
                         allGroups.Add(new List<GraphicLayerElement> {element});
                 }
 
-                foreach (var graphicLayerElementses in allGroups)
+                foreach (var pageElements in allGroups)
                 {
-                    if (graphicLayerElementses.Count == 0)
+                    if (pageElements.Count == 0)
                         continue;
                     // A group's page number is resolved through the fixed documents in document
                     // order, so it counts pages across the whole sequence.
-                    PackagePart sourcePagePart = GetSourcePagePart(sourcePackage, graphicLayerElementses[0].PageNumber);
+                    PackagePart sourcePagePart = GetSourcePagePart(sourcePackage, pageElements[0].PageNumber);
                     // Only this group is skipped; the later groups are still written.
                     if (sourcePagePart == null)
                     {
@@ -80,7 +80,7 @@ namespace Pilot.Xps.Domain.Render
 
                     // Filled by the layer builders with temporary PNG files. They are embedded
                     // into the package below and then deleted.
-                    var imagesFiles = new List<ImageInfo>(graphicLayerElementses.Count);
+                    var imagesFiles = new List<ImageInfo>(pageElements.Count);
                     using (var sourcePartStream = sourcePagePart.GetStream())
                     {
                         XElement sourcePageContent = XElement.Load(sourcePartStream);
@@ -98,14 +98,14 @@ namespace Pilot.Xps.Domain.Render
                         // explicit double cast throws if either attribute is absent.
                         if (graphicLayerCanvas == null)
                         {
-                            var stringCanvas = CreatePathesWithImages(graphicLayerElementses, imagesFiles,
+                            var stringCanvas = CreatePathesWithImages(pageElements, imagesFiles,
                                 (double) sourcePageContent.Attribute("Height"),
                                 (double) sourcePageContent.Attribute("Width"));
                             sourcePageContent.Add(XpsTools.TryParseXml(stringCanvas));
                         }
                         else
                         {
-                            var listOfLayers = GetListOfLayersForXps(graphicLayerElementses, imagesFiles,
+                            var listOfLayers = GetListOfLayersForXps(pageElements, imagesFiles,
                                 (double) sourcePageContent.Attribute("Height"),
                                 (double) sourcePageContent.Attribute("Width"));
                             foreach (var layer in listOfLayers)
@@ -220,10 +220,10 @@ namespace Pilot.Xps.Domain.Render
                         // Text value.
                         foreach (var inline in inlines)
                         {
-                            if (inline as Run != null)
-                                sb.Append(((inline as Run).Text).Format(attributesWithValues));
+                            if (inline is Run run)
+                                sb.Append(run.Text.Format(attributesWithValues));
 
-                            if (inline as LineBreak != null)
+                            if (inline is LineBreak)
                                 sb.AppendLine();
                         }
 
@@ -276,10 +276,10 @@ namespace Pilot.Xps.Domain.Render
                 if (XpsTools.IsDataFileExist(package, "/FixedDocInfo.xml", "/FixedDocInfo.xml",
                     "application/x-welletec.fixeddocinfo+xml"))
                 {
-                    using (var str = XpsTools.GetStreamInPackage(package, "/FixedDocInfo.xml", "/FixedDocInfo.xml",
+                    using (var fixedDocInfoStream = XpsTools.GetStreamInPackage(package, "/FixedDocInfo.xml", "/FixedDocInfo.xml",
                         "application/x-welletec.fixeddocinfo+xml", false))
                     {
-                        (serializer.Deserialize(str) as FixedDocInfo).Do(docinfo =>
+                        (serializer.Deserialize(fixedDocInfoStream) as FixedDocInfo).Do(docinfo =>
                         {
                             fixedDocInfo = docinfo;
                         });
@@ -290,10 +290,10 @@ namespace Pilot.Xps.Domain.Render
 
                 // The info part is rewritten in full: it records that "text_label" and/or
                 // "barcode" content was added. Pages is always {0} here.
-                using (var sttream = XpsTools.GetStreamInPackage(package, "/FixedDocInfo.xml",
+                using (var fixedDocInfoStream = XpsTools.GetStreamInPackage(package, "/FixedDocInfo.xml",
                     "/FixedDocInfo.xml", "application/x-welletec.fixeddocinfo+xml", true))
                 using (
-                    var streamWriter = new StreamWriter(sttream))
+                    var streamWriter = new StreamWriter(fixedDocInfoStream))
                 {
                     if (textLabels != null && textLabels.Any())
                     {
@@ -446,14 +446,14 @@ namespace Pilot.Xps.Domain.Render
             var listLayers = new List<string>();
             foreach (GraphicLayerElement graphicLayerElement in graphicLayerElements)
             {
-                string temporalFileName = Path.Combine(SpecialDirectoryProvider.GetTempPath(),
+                string tempFileName = Path.Combine(SpecialDirectoryProvider.GetTempPath(),
                     Guid.NewGuid() + ".png");
 
                 switch (graphicLayerElement.ContentType)
                 {
                     case "bitmap":
                         var pngContent = graphicLayerElement.GraphicLayerElementContent as RasterGraphicLayerElementContent;
-                        using (FileStream fileStream = System.IO.File.Create(temporalFileName))
+                        using (FileStream fileStream = System.IO.File.Create(tempFileName))
                         {
                             pngContent.GetStream().CopyTo(fileStream);
                         }
@@ -496,7 +496,7 @@ namespace Pilot.Xps.Domain.Render
                         rtb.Freeze(); //make the RenderTargetBitmap thread safe and readonly
                         var enc = new PngBitmapEncoder();
                         enc.Frames.Add(BitmapFrame.Create(rtb)); //save the RenderTargetBitmap as a Bitmap Frame
-                        using (var fileStream = System.IO.File.Create(temporalFileName))
+                        using (var fileStream = System.IO.File.Create(tempFileName))
                         {
                             enc.Save(fileStream);
                         }
@@ -505,8 +505,8 @@ namespace Pilot.Xps.Domain.Render
 
                 // Matches the part name InjectGraphicLayerElements uses when it copies this file
                 // into /Resources/.
-                string resoucesPartName = @"/Resources/" + Path.GetFileName(temporalFileName);
-                ImageInfo imageInfo = ImageHelper.GetImageInfo(temporalFileName);
+                string resourcesPartName = @"/Resources/" + Path.GetFileName(tempFileName);
+                ImageInfo imageInfo = ImageHelper.GetImageInfo(tempFileName);
                 imagesFiles.Add(imageInfo);
 
                 // используем DPI ImageInfo, а не Scale у GraphicLayerElement, т.к. Scale не учитывает
@@ -570,7 +570,7 @@ namespace Pilot.Xps.Domain.Render
                                 </Path>";
                 // en-US formatting keeps decimal points in the markup whatever the current
                 // culture.
-                string textString = string.Format(new CultureInfo("en-US"), textLayout, width, height, resoucesPartName);
+                string textString = string.Format(new CultureInfo("en-US"), textLayout, width, height, resourcesPartName);
                 stringBuilder.Append(textString);
 
                 stringBuilder.Append(@"</Canvas>");
@@ -796,11 +796,10 @@ namespace Pilot.Xps.Domain.Render
                 y = CheckCoordinatesForAdorners.CheckY(x, y, textBlockSize, new Size(pageWidth, pageHeight), textLabel.Angle);
             }
 
-            var matrixModel = new[] { 1, 0, 0, 1, x, y};
-            var matrix = new Matrix(matrixModel[0], matrixModel[1], matrixModel[2], matrixModel[3], matrixModel[4], matrixModel[5]);
+            var matrix = new Matrix(1, 0, 0, 1, x, y);
             // Rotates about the label's own placement point, so the angle does not move the
             // anchor.
-            matrix.RotateAt(textLabel.Angle, matrixModel[4], matrixModel[5]);
+            matrix.RotateAt(textLabel.Angle, x, y);
 
             xmlWriter.WriteRaw(string.Format(CultureInfo.InvariantCulture, 
                 @"<Canvas RenderTransform=""{0}, {1}, {2}, {3}, {4}, {5}"">",
@@ -864,12 +863,12 @@ namespace Pilot.Xps.Domain.Render
         /// <summary>
         /// Same as GetFirstPageSizeS but for a zero-based page index across the document sequence.
         /// </summary>
-        public static System.Windows.Size GetPageSize(Stream docStream, int pageNumber)
+        public static Size GetPageSize(Stream docStream, int pageNumber)
         {
             if (ReferenceEquals(docStream, Stream.Null))
                 return Size.Empty;
 
-            var size = new System.Windows.Size(0, 0);
+            var size = new Size(0, 0);
 
             using (Package package = Package.Open(docStream))
             using (var xmlReader = XmlReader.Create(GetSourcePagePart(package, pageNumber).GetStream()))
@@ -1060,9 +1059,9 @@ namespace Pilot.Xps.Domain.Render
         /// </summary>
         private static Package WriteToEmptyXpsPackage(IEnumerable<TextBlock> textBlocks, double pageWidth, double pageHeight)
         {
-            using (var resultPackageRo = Package.Open(GetEmptyXps(pageWidth,pageHeight), FileMode.Open, FileAccess.ReadWrite))
+            using (var templatePackage = Package.Open(GetEmptyXps(pageWidth,pageHeight), FileMode.Open, FileAccess.ReadWrite))
             {
-                return resultPackageRo.WithRegistered(CompressionOption.Normal, sourceDocument =>
+                return templatePackage.WithRegistered(CompressionOption.Normal, sourceDocument =>
                 {
                     var sourceReader = sourceDocument.FixedDocumentSequenceReader;
                     var resultPackage = Package.Open(new MemoryStream(), FileMode.Create, FileAccess.ReadWrite);
