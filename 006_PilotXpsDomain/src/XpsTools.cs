@@ -37,7 +37,7 @@ namespace Pilot.Xps.Domain
             PackagePart documentPart = GetDocumentPart(package);
             PackageRelationship packageRelationship = null;
             FileMode mode = isCreateMode ? FileMode.Create : FileMode.Open;
-            PackagePart partAnnotationMessages;
+            PackagePart dataPart;
             // When several relationships of this type exist, the last one enumerated wins.
             foreach (PackageRelationship relationship in documentPart.GetRelationshipsByType(relsType))
             {
@@ -47,10 +47,10 @@ namespace Pilot.Xps.Domain
             {
                 if (isCreateMode)
                 {
-                    partAnnotationMessages = package.CreatePart(PackUriHelper.CreatePartUri(new Uri(dataFile, UriKind.Relative)), contentType);
-                    if (partAnnotationMessages != null)
+                    dataPart = package.CreatePart(PackUriHelper.CreatePartUri(new Uri(dataFile, UriKind.Relative)), contentType);
+                    if (dataPart != null)
                     {
-                        documentPart.CreateRelationship(partAnnotationMessages.Uri, TargetMode.Internal, relsType);
+                        documentPart.CreateRelationship(dataPart.Uri, TargetMode.Internal, relsType);
                     }
                 }
                 else
@@ -60,11 +60,11 @@ namespace Pilot.Xps.Domain
             }
             else
             {
-                partAnnotationMessages = package.GetPart(packageRelationship.TargetUri);
+                dataPart = package.GetPart(packageRelationship.TargetUri);
             }
             // Null only when CreatePart returned null; the caller owns the returned stream and
             // must dispose it.
-            return partAnnotationMessages?.GetStream(mode);
+            return dataPart?.GetStream(mode);
         }
         /// <summary>
         /// Builds a barcode description from an XML configuration string; returns null when the
@@ -101,7 +101,7 @@ namespace Pilot.Xps.Domain
                     textBlock.Value = string.Empty;
                 var block = BarcodeLabelsDrawer.DrawTextBlock(new TextLabel(textBlock.ToString()));
                 barcodeDescription.TextBlock = block;
-            };
+            }
             var path = root.Elements("Path").FirstOrDefault();
             if (path != null)
             {
@@ -115,7 +115,7 @@ namespace Pilot.Xps.Domain
 
                 var topAttribute = path.Attribute("Canvas.Top");
                 barcodeDescription.BarcodeOffsetY = (topAttribute != null) ? topAttribute.Value : "0";
-            };
+            }
             // A missing or empty-valued Floating attribute gives false; a value that is not a
             // boolean throws.
             barcodeDescription.IsFloating = (bool?)root.Attribute("Floating") ?? false;
@@ -129,13 +129,12 @@ namespace Pilot.Xps.Domain
             string dataFile, string contentType)
         {
             PackagePart fixedPagePart = GetPagePart(package);
-            PackagePart partAnnotationMessages = null;
-            partAnnotationMessages = package.CreatePart(PackUriHelper.CreatePartUri(new Uri(dataFile, UriKind.Relative)), contentType);
-            if (partAnnotationMessages != null)
+            PackagePart dataPart = package.CreatePart(PackUriHelper.CreatePartUri(new Uri(dataFile, UriKind.Relative)), contentType);
+            if (dataPart != null)
             {
-                fixedPagePart.CreateRelationship(partAnnotationMessages.Uri, TargetMode.Internal, relsType);
+                fixedPagePart.CreateRelationship(dataPart.Uri, TargetMode.Internal, relsType);
             }
-            return partAnnotationMessages.GetStream(FileMode.Create);
+            return dataPart.GetStream(FileMode.Create);
         }
         /// <summary>
         /// The part is deleted first; only the first relationship of the type on the document
@@ -211,9 +210,9 @@ namespace Pilot.Xps.Domain
         /// Loads a Path from markup, treating unprefixed elements as WPF presentation XAML; any
         /// failure or a root element of another type gives null.
         /// </summary>
-        private static System.Windows.Shapes.Path ParsePathToObject(string textBlock)
+        private static System.Windows.Shapes.Path ParsePathToObject(string pathXaml)
         {
-            if (string.IsNullOrEmpty(textBlock))
+            if (string.IsNullOrEmpty(pathXaml))
                 return null;
             try
             {
@@ -221,7 +220,7 @@ namespace Pilot.Xps.Domain
                 xmlNamespaces.AddNamespace(string.Empty,
                     "http://schemas.microsoft.com/winfx/2006/xaml/presentation");
                 XmlParserContext xpc = new XmlParserContext(null, xmlNamespaces, null, XmlSpace.None);
-                return XamlReader.Load(System.Xml.XmlReader.Create(new StringReader(textBlock), null, xpc))
+                return XamlReader.Load(System.Xml.XmlReader.Create(new StringReader(pathXaml), null, xpc))
                     as System.Windows.Shapes.Path;
             }
             catch

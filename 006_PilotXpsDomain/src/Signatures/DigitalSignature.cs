@@ -30,12 +30,12 @@ namespace Pilot.Xps.Domain.Signatures
             }
         }
 
-        public DigitalSignature(byte[] sourseBytes)
+        public DigitalSignature(byte[] sourceBytes)
         {
             // The input is copied, so later changes to the caller's array do not affect this
             // instance.
-            _rawBytes = new byte[sourseBytes.Length];
-            sourseBytes.CopyTo(_rawBytes, 0);
+            _rawBytes = new byte[sourceBytes.Length];
+            sourceBytes.CopyTo(_rawBytes, 0);
         }
 
         void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)

@@ -157,8 +157,8 @@ namespace Pilot.Xps.Domain.Signatures
                     return OrganisationUtils.GetTitle(OrganisationUtils.GetActualDisplayName(dPerson), orgUnit.Title);
                 }
 
-                var mP = this._backend.GetMainPersonOnPosition(orgUnit.Id);
-                return OrganisationUtils.GetTitle(orgUnit, mP);
+                var mainPerson = this._backend.GetMainPersonOnPosition(orgUnit.Id);
+                return OrganisationUtils.GetTitle(orgUnit, mainPerson);
             }
 
             return OrganisationUtils.GetTitle(signerName, "Unknown organization unit");

@@ -75,7 +75,7 @@ namespace Pilot.Xps.Domain.Signatures
                             RequestedSigner = signDisplayParams.SignerName,
                         };
 
-                        var serSigner = new X509Certificate2(digitalSignature.SignerCertificate).GetNameInfo(X509NameType.DnsName, false);
+                        var certificateSignerName = new X509Certificate2(digitalSignature.SignerCertificate).GetNameInfo(X509NameType.DnsName, false);
                         result.Add(new SignatureDisplayParams
                         {
                             SignId = signDisplayParams.SignId,
@@ -87,7 +87,7 @@ namespace Pilot.Xps.Domain.Signatures
                             RequestedSigner = signDisplayParams.SignerName,
                             SignerId = signDisplayParams.SignerId,
                             SignDate = digitalSignature.SigningTime.ToLocalTime().ToString("g"),
-                            SignerName = proxy.GetPersonTitleForSignature(obj, signDef, serSigner, ""),
+                            SignerName = proxy.GetPersonTitleForSignature(obj, signDef, certificateSignerName, ""),
                         });
                     }
                 }

@@ -46,8 +46,8 @@ namespace Pilot.Xps.Domain.Signatures
         {
             try
             {
-                var uncheckedSignatures = FilterUncheked(Signatures);
-                foreach (SignatureDisplayParams signed in _settings.SignAs(document, uncheckedSignatures, _documentContext, certificate, actualizeSignatures))
+                var signaturesToSign = FilterCheckedUnsigned(Signatures);
+                foreach (SignatureDisplayParams signed in _settings.SignAs(document, signaturesToSign, _documentContext, certificate, actualizeSignatures))
                 {
                     // Single throws if a returned SignId matches no entry or more than one, so the
                     // settings must only return slots that came from this collection.
@@ -103,7 +103,7 @@ namespace Pilot.Xps.Domain.Signatures
         /// <summary>
         /// A slot is only signed if the user checked it and it carries no signature yet.
         /// </summary>
-        private IList<SignatureDisplayParams> FilterUncheked(Collection<SignatureDisplayParams> signatures)
+        private IList<SignatureDisplayParams> FilterCheckedUnsigned(Collection<SignatureDisplayParams> signatures)
         {
             return signatures.Where(s => s.IsChecked && !s.IsSigned).ToList();
         }

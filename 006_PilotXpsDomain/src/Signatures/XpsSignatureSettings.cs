@@ -40,20 +40,19 @@ namespace Pilot.Xps.Domain.Signatures
                         // and matched by SpotId against the signature Id.
                         var xpsSignatureDefinitions = XpsSignatureUtils.GetSignatureDefinitions(xpsDoc);
                         var packageDigitalSignatureManager = new PackageDigitalSignatureManager(signedPackage);
-                        var signDefList = packageDigitalSignatureManager.Signatures.Select(packageDigitalSignature => new XpsDigitalSignature(packageDigitalSignature, xpsDoc)).ToList();
+                        var packageSignatures = packageDigitalSignatureManager.Signatures.Select(packageDigitalSignature => new XpsDigitalSignature(packageDigitalSignature, xpsDoc)).ToList();
                         var certificateChecker = new SignatureAndCertificateChecker();
                         foreach (var sd in xpsSignatureDefinitions)
                         {
-                            var currentDefinition = sd;
                             // Only the first signature with a given Id is paired with a
                             // definition; any others are left to the loop after this one.
-                            XpsDigitalSignature associatedSign = signDefList.FirstOrDefault(sign => sign.Id == currentDefinition.SpotId);
+                            XpsDigitalSignature associatedSign = packageSignatures.FirstOrDefault(sign => sign.Id == sd.SpotId);
                             // has signatures
                             if (associatedSign != null)
                             {
                                 // Removing the matched signature leaves only orphan signatures in
                                 // the list once the loop ends.
-                                signDefList.Remove(associatedSign);
+                                packageSignatures.Remove(associatedSign);
                                 // The slot is shown as already signed, so CanUserSign is false
                                 // whatever the proxy would allow.
                                 var certificate = new X509Certificate2(associatedSign.SignerCertificate);
@@ -95,7 +94,7 @@ namespace Pilot.Xps.Domain.Signatures
 
                         // These signatures have no matching definition, so the proxy gets a null
                         // definition and RequestedSigner, SignerId and Role stay unset.
-                        signDefList.ForEach(s =>
+                        packageSignatures.ForEach(s =>
                         {
                             var certificate = new X509Certificate2(s.SignerCertificate);
                             var position = XpsSignatureUtils.GetPositionFromCertificate(certificate.Subject);
@@ -140,17 +139,16 @@ namespace Pilot.Xps.Domain.Signatures
                     {
                         var xpsSignatureDefinitions = XpsSignatureUtils.GetSignatureDefinitions(xpsDoc);
                         var packageDigitalSignatureManager = new PackageDigitalSignatureManager(signedPackage);
-                        var signDefList = packageDigitalSignatureManager.Signatures.Select(packageDigitalSignature => new XpsDigitalSignature(packageDigitalSignature, xpsDoc)).ToList();
+                        var packageSignatures = packageDigitalSignatureManager.Signatures.Select(packageDigitalSignature => new XpsDigitalSignature(packageDigitalSignature, xpsDoc)).ToList();
                         var certificateChecker = new SignatureAndCertificateChecker();
                         // Each definition gives one entry, signed or pending, in definition order.
                         foreach (var sd in xpsSignatureDefinitions)
                         {
-                            var currentDefinition = sd;
-                            XpsDigitalSignature associatedSign = signDefList.FirstOrDefault(sign => sign.Id == currentDefinition.SpotId);
+                            XpsDigitalSignature associatedSign = packageSignatures.FirstOrDefault(sign => sign.Id == sd.SpotId);
                             // has signatures
                             if (associatedSign != null)
                             {
-                                signDefList.Remove(associatedSign);
+                                packageSignatures.Remove(associatedSign);
                                 var certificate = new X509Certificate2(associatedSign.SignerCertificate);
                                 string position = XpsSignatureUtils.GetPositionFromCertificate(certificate.Subject);
                                 signatureInfoList.Add(new SignatureDisplayParams
@@ -190,7 +188,7 @@ namespace Pilot.Xps.Domain.Signatures
 
                         // Signatures left over after matching are listed as signed entries with no
                         // definition data.
-                        signDefList.ForEach(s =>
+                        packageSignatures.ForEach(s =>
                         {
                             var certificate = new X509Certificate2(s.SignerCertificate);
                             var position = XpsSignatureUtils.GetPositionFromCertificate(certificate.Subject);

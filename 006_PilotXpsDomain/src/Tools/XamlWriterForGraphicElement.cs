@@ -11,12 +11,12 @@ namespace Pilot.Xps.Domain.Tools
         /// </summary>
         public static string Save(object graphicElement, string additionalAttributes = "")
         {
-            var xmlns = XamlWriter.Save(graphicElement);
+            var xaml = XamlWriter.Save(graphicElement);
 
-            var invalidXmlns = xmlns.Replace(@"{}{", @"{")
+            var cleanedXaml = xaml.Replace(@"{}{", @"{")
                 .Replace(@"xmlns=""http://schemas.microsoft.com/winfx/2006/xaml/presentation""", additionalAttributes);
 
-            return invalidXmlns.Trim();
+            return cleanedXaml.Trim();
         }
     }
 }
