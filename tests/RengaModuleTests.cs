@@ -45,7 +45,7 @@ namespace Tests
             Assert.Equal(new[] { null, "miShowObjectInRengaCommand", "miCopyLinkToObjectInRengaCommand", "miProperties" }, items.Select(i => i.Name));
             Assert.Equal(_resources.GetString("ShowObjectInRengaCommand"), items[1].Header);
             Assert.Equal(_resources.GetString("CopyLinkToObjectInRengaCommand"), items[2].Header);
-            var svg = File.ReadAllBytes(Path.Combine(ProgramRunner.RepoRoot(), "001_WelletecPilotBimSDKRengaModuleSa", "src", "Resources", "Renga_logo.svg"));
+            var svg = File.ReadAllBytes(Path.Combine(ProgramRunner.RepoRoot(), "Welletec.Pilot.Bim.SDK.RengaModuleSample", "src", "Resources", "Renga_logo.svg"));
             Assert.Equal(svg, items[1].Icon);
             Assert.Equal(svg, items[2].Icon);
         }

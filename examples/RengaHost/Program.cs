@@ -11,7 +11,7 @@ using Welletec.Pilot.SDK.Menu;
 namespace RengaHost
 {
     /// <summary>
-    /// Example host for the client plug-in 001: does the client application's part. It composes the
+    /// Example host for the client plug-in (RengaModule): does the client application's part. It composes the
     /// plug-in through MEF, builds the context menu of one object node and runs one command.
     /// Usage: RengaHost.exe &lt;server uri&gt; &lt;node id&gt; &lt;command name or -&gt; [ATTRIBUTE=value ...]
     /// </summary>

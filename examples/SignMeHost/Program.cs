@@ -11,7 +11,7 @@ using Welletec.Pilot.SDK.Automation;
 namespace SignMeHost
 {
     /// <summary>
-    /// Example host for the automation plug-in 007: does the automation host's part. It composes the
+    /// Example host for the automation plug-in (SignMeAsActivity): does the automation host's part. It composes the
     /// activity through MEF with a signer that reports each request, builds the event from its
     /// arguments and runs the activity once.
     /// Usage: SignMeHost.exe positions=5,6 [main=5] [executor=5] [doc=5,7 ...]
